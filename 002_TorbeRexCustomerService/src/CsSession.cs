@@ -148,7 +148,7 @@ public sealed partial class CsSession : IAsyncDisposable
         // searching.
         var page = await Mailbox.ListAsync(new MailQuery(
             Filter == "unanswered" && !searching, Search, 100,
-            Folder: Mailbox.HasFocused ? Focus : null));
+            Focus: Mailbox.HasFocused ? Focus : null));
         IReadOnlyList<MailSummary> list = page;
 
         // The State filter is applied again here, and a search shows every state.
@@ -493,8 +493,9 @@ public sealed partial class CsSession : IAsyncDisposable
     }
 
     /// <summary>Logs in the same form the model is given the text.</summary>
-    public async Task LogAsync(string title, string detail = "", bool error = false, bool byAgent = false)
-        => _host.Log(await ForAgentAsync(title), await ForAgentAsync(detail), error, byAgent);
+    public async Task LogAsync(string title, string detail = "", bool error = false, bool byAgent = false,
+        bool toAgent = true, bool ok = false)
+        => _host.Log(await ForAgentAsync(title), await ForAgentAsync(detail), error, byAgent, toAgent, ok);
 
     /// <summary>
     /// A placeholder back into the name and number the user reads; a placeholder the agent has

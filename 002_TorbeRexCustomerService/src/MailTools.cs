@@ -219,13 +219,13 @@ public sealed class MailTools(IStudioHost host)
                     // cells.
                     var column = i < result.Columns.Count ? result.Columns[i].Name : "";
                     // Null and undefined cells stay null without a privacy pass. Strings go
-                    // through as their text with fromText set, and other kinds as their rendered
+                    // through as their text with isText set, and other kinds as their rendered
                     // text, so numbers and dates can also be tokenized by column.
                     cells[i] = row[i].ValueKind is JsonValueKind.Null or JsonValueKind.Undefined
                         ? null
                         : await s.ValueForAgentAsync(row[i].ValueKind == JsonValueKind.String
                             ? row[i].GetString() ?? ""
-                            : QueryResult.Text(row[i]), column, fromText: row[i].ValueKind == JsonValueKind.String);
+                            : QueryResult.Text(row[i]), column, isText: row[i].ValueKind == JsonValueKind.String);
                 }
                 rows.Add(cells);
             }

@@ -96,7 +96,7 @@ public sealed class GraphMailbox : IMailbox, IAsyncDisposable
             Subject: m["subject"]?.GetValue<string>() ?? "",
             Preview: (m["bodyPreview"]?.GetValue<string>() ?? "").Trim(),
             Received: DateTimeOffset.TryParse(m["receivedDateTime"]?.GetValue<string>(), out var r) ? r : DateTimeOffset.MinValue,
-            Read: m["isRead"]?.GetValue<bool>() ?? false,
+            IsRead: m["isRead"]?.GetValue<bool>() ?? false,
             Answered: verb == "102" || verb == "103",
             Flagged: m["flag"]?["flagStatus"]?.GetValue<string>() == "flagged",
             State: cats.Contains(DoneCategory) ? QueueState.Done : QueueState.Open,
@@ -194,7 +194,7 @@ public sealed class GraphMailbox : IMailbox, IAsyncDisposable
             }
         }
         return new MailMessage(Summarize(m), People(m["toRecipients"]), People(m["ccRecipients"]), People(m["replyTo"]),
-            Html: html ? text : null, Text: html ? HtmlText.ToText(text) : text, Attachments: files, InternetMessageId: m["internetMessageId"]?.GetValue<string>(), []);
+            Html: html ? text : null, Text: html ? HtmlText.ToText(text) : text, Attachments: files, MessageId: m["internetMessageId"]?.GetValue<string>(), []);
     }
 
     public async Task<IReadOnlyList<MailMessage>> ThreadAsync(MailMessage message, CancellationToken ct = default)

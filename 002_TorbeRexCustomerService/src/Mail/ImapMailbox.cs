@@ -44,9 +44,10 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
 
     public string Address => _account.Address;
 
-    static SecureSocketOptions Security(string s) => s switch
+    /// <summary>The presets' "ssl" and "starttls", or the wizard's "SSL/TLS", "STARTTLS" and "None".</summary>
+    static SecureSocketOptions Security(string s) => s.ToLowerInvariant() switch
     {
-        "ssl" => SecureSocketOptions.SslOnConnect,
+        "ssl" or "ssl/tls" => SecureSocketOptions.SslOnConnect,
         "starttls" => SecureSocketOptions.StartTls,
         "none" => SecureSocketOptions.None,
         _ => SecureSocketOptions.Auto
