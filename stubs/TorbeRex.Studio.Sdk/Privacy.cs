@@ -109,7 +109,7 @@ public sealed partial class Pseudonymizer(string? presidioUrl = null, string lan
     [GeneratedRegex(@"<[A-Z_]+_\d+>")]
     private static partial Regex Token();
 
-    [GeneratedRegex(@"[A-Za-z0-9._%+\-]+@[A-Za-z0-9\-]+(\.[A-Za-z0-9\-]+)*\.[A-Za-z]{2,}")]
+    [GeneratedRegex(@"[A-Za-z0-9._%+\-]+@[A-Za-z0-9\-]+(\.[A-Za-z0-9\-]+)*")]
     private static partial Regex Email();
 
     [GeneratedRegex(@"\b[A-Z]{2}\d{2}(?: ?[A-Z0-9]){11,30}\b")]
