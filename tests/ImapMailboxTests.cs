@@ -11,7 +11,7 @@ public class ImapMailboxTests
     {
         await Mailboxes.ResetAsync();
         var host = new StudioHost(Directory.CreateTempSubdirectory("torberex-").FullName);
-        var store = host.Storage("torberex.customer-service");
+        var store = host.Storage(CustomerServicePlugin.Id);
         var account = Mailboxes.Account(security);
         store.SetSecret(account.SecretKey, password);
         return await MailConnect.OpenAsync(host, store, account, interactive: false);

@@ -86,7 +86,7 @@ static class Mailboxes
         var host = new StudioHost(Directory.CreateTempSubdirectory("torberex-").FullName);
         if (model) File.Copy(Data("model.json"), Path.Combine(host.Folder, "model.json"));
         host.SetPrivacy(privacy, presidio, "en");
-        var store = host.Storage("torberex.customer-service");
+        var store = host.Storage(CustomerServicePlugin.Id);
         var config = new CsConfig { Account = Account(), Role = "service", Agent = agent };
         store.Save("config", config);
         store.SetSecret(config.Account.SecretKey, "cs-secret");
