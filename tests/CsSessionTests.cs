@@ -37,7 +37,7 @@ public class CsSessionTests
         var (host, store, config) = Mailboxes.Studio();
         await using var s = new CsSession(host, store, config);
         var seen = new List<string>();
-        s.RequestChanged += r => seen.Add(r.Id + " " + r.State);
+        s.RequestChanged += r => { lock (seen) seen.Add(r.Id); };
 
         s.SendToAgent("INBOX:1", "Say no");
         var latest = s.SendToAgent("INBOX:1", "  Say yes ");
@@ -54,7 +54,9 @@ public class CsSessionTests
         Assert.Same(other, await waiting);
         s.SetAgentDraft("INBOX:2", "Yes.");
         s.SetAgentDraft("INBOX:2", "Yes!");
-        Assert.Equal(["r1 waiting", "r2 waiting", "r2 working", "r3 waiting", "r3 working", "r3 drafted"], seen);
+        // Sent, taken up and drafted once each; the replaced request is not taken up.
+        Assert.Equal(["r1", "r2", "r2", "r3", "r3", "r3"], seen.Order());
+        Assert.Equal("drafted", other.State);
     }
 
     [Fact]

@@ -32,11 +32,14 @@ public static class MailConnect
             if (first is null) throw new MailSignInException(
                 "Sign in with Microsoft to open the mailbox.");
             // Later tokens are always taken silently, so a lapsed session surfaces as
-            // MailSignInException during mail work rather than opening a window.
+            // MailSignInException during mail work rather than opening a window. Graph's address
+            // is Microsoft's unless TORBEREX_GRAPH_URL sets another.
             return new GraphMailbox(a.Address, a.SharedMailbox, async c =>
                 await host.MicrosoftTokenAsync(scopes, false, authority: a.Authority,
                     loginHint: login, ct: c)
-                ?? throw new MailSignInException("Microsoft's sign-in ended: sign in again."));
+                ?? throw new MailSignInException("Microsoft's sign-in ended: sign in again."),
+                graph: Environment.GetEnvironmentVariable("TORBEREX_GRAPH_URL") is { Length: > 0 } graph
+                    ? graph : "https://graph.microsoft.com/v1.0");
         }
         // A missing secret throws here, before any IMAP connection is tried.
         var password = store.Secret(a.SecretKey)
