@@ -13,10 +13,10 @@ public sealed class GraphMailboxTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var port = Random.Shared.Next(20000, 40000);
-        _graph = GraphServer.Build(Path.Combine(AppContext.BaseDirectory, "data"), $"http://127.0.0.1:{port}", ["cs@localhost"]);
+        var url = Mailboxes.FreeUrl();
+        _graph = GraphServer.Build(Path.Combine(AppContext.BaseDirectory, "data"), url, ["cs@localhost"]);
         await _graph.StartAsync();
-        Environment.SetEnvironmentVariable("TORBEREX_GRAPH_URL", $"http://127.0.0.1:{port}/v1.0");
+        Environment.SetEnvironmentVariable("TORBEREX_GRAPH_URL", url + "/v1.0");
     }
 
     public async Task DisposeAsync()

@@ -23,6 +23,16 @@ static class Mailboxes
         SmtpHost = "127.0.0.1", SmtpPort = 25, SmtpSecurity = security,
     };
 
+    /// <summary>An address on this machine that nothing listens on, for a server of the tests'.</summary>
+    public static string FreeUrl()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
     public static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
 
     public static MimeMessage Eml(string name) => MimeMessage.Load(Data(name));

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using TorbeRex.Studio;
@@ -18,11 +16,7 @@ public class StudioServerTests
         await using var _s = session;
         var plugin = new CustomerServicePlugin();
         plugin.Initialize(host);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        await using var app = StudioServer.Build(host, plugin, $"http://127.0.0.1:{port}");
+        await using var app = StudioServer.Build(host, plugin, Mailboxes.FreeUrl());
         await app.StartAsync();
         Assert.True(host.Agent.Listening);
 
