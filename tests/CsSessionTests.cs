@@ -32,6 +32,17 @@ public class CsSessionTests
     }
 
     [Fact]
+    public async Task OpeningTheMailboxAgainLetsTheOldOneGo()
+    {
+        var (s, _) = await Mailboxes.OpenAsync();
+        await using var _s = s;
+        var old = s.Mailbox!;
+        await s.OpenAsync(interactive: true);
+        Assert.NotSame(old, s.Mailbox);
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => old.ListAsync(new MailQuery()));
+    }
+
+    [Fact]
     public async Task OnlyTheLatestRequestForAMessageReachesTheAgent()
     {
         var (host, store, config) = Mailboxes.Studio();

@@ -102,4 +102,27 @@ public sealed class GraphMailboxTests : IAsyncLifetime
         Assert.Equal(QueueState.Open, open.State);
         Assert.Equal(["Billing"], open.Categories);
     }
+
+    /// <summary>The network drops once Graph has sent the reply.</summary>
+    sealed class DropsAfterSend() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        bool _sent;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (_sent) throw new HttpRequestException("The network is down.");
+            var answer = await base.SendAsync(request, ct);
+            _sent = request.RequestUri!.AbsolutePath.EndsWith("/send");
+            return answer;
+        }
+    }
+
+    [Fact]
+    public async Task AReplyThatWentOutIsNotReportedFailedWhenTheOriginalCannotBeMarked()
+    {
+        await using var box = new GraphMailbox("cs@localhost", null, _ => Task.FromResult("token"), new DropsAfterSend(),
+            Environment.GetEnvironmentVariable("TORBEREX_GRAPH_URL")!);
+        var original = await box.GetAsync((await box.ListAsync(new MailQuery())).Single(m => m.Subject == "Invoice 2024-117").Id);
+        await box.SendReplyAsync(original, new ReplyDraft("<p>Refunded.</p>", "Refunded.", []));
+    }
 }

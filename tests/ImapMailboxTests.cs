@@ -53,6 +53,9 @@ public class ImapMailboxTests
         Assert.Equal(["q1.invoice@customer.localhost", "a1.invoice@cs.localhost", "f1.invoice@customer.localhost"],
             thread.Select(m => m.MessageId));
         Assert.StartsWith("SENT:", thread[1].Summary.Id);
+        // A message of the thread found in Sent opens from Sent, not as the inbox's message of that number.
+        var answer = await box.GetAsync(thread[1].Summary.Id);
+        Assert.Equal(("a1.invoice@cs.localhost", thread[1].Summary.Id), (answer.MessageId, answer.Summary.Id));
     }
 
     [Fact]

@@ -92,6 +92,7 @@ public partial class SetupWindow : Window
         {
             "presidio" => PrivPresidio,
             "identifiers" => (RadioButton)PrivOwn,
+            "off" => PrivOff,
             _ => role == "own" ? PrivOff : PrivOwn,
         }).IsChecked = true;
         // With enforced privacy every choice is locked, so Finish must not reject a missing
@@ -136,9 +137,9 @@ public partial class SetupWindow : Window
     {
         switch (_page)
         {
-            // Nothing is saved for the mailbox unless a test succeeded. Reopening with saved
-            // settings also starts with _mailOk false, so the operator must test again.
-            case 2 when !_mailOk:
+            // Nothing is saved for the mailbox unless a test succeeded on what the fields say now.
+            // Reopening with saved settings also starts with _mailOk false, so the operator must test again.
+            case 2 when !_mailOk || BuildAccount() != _account:
                 FooterNote.Text = "Sign in and test the mailbox first.";
                 return;
             case 3 when AgentBuiltIn.IsChecked != true && AgentOwn.IsChecked != true:

@@ -135,6 +135,7 @@ public sealed partial class CsSession : IAsyncDisposable
         // Names come from the model once, and not again on every refresh of the queue; new people
         // seen in mail are added as they come.
         if (pseudonymizer is not null) _learning = LearnNamesAsync();
+        if (Mailbox is not null) await Mailbox.DisposeAsync();
         Mailbox = mailbox;
         await RefreshAsync();
     }

@@ -136,8 +136,8 @@ public sealed class CsAgent
             if (reply["stop_reason"]?.GetValue<string>() != "tool_use" || results.Count == 0) break;
             messages.Add(new JsonObject { ["role"] = "user", ["content"] = results });
             // Only the final turn's text is returned; text from the turns that led to tool calls
-            // is dropped.
-            answer.Clear();
+            // is dropped, unless no turn is left to follow them.
+            if (turn < maxTurns - 1) answer.Clear();
         }
         return _session.Restore(answer.ToString().Trim());
     }

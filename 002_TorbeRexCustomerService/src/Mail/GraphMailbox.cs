@@ -251,7 +251,7 @@ public sealed class GraphMailbox : IMailbox, IAsyncDisposable
                     new JsonObject { ["id"] = "SystemTime 0x1082", ["value"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") }),
             }, ct, html: false);
         }
-        catch (InvalidOperationException) { /* the answer is already sent; Graph refusing to record it is not a failure */ }
+        catch (Exception) { /* the answer is already sent; failing to record it is not a failure */ }
     }
 
     public async Task SetStateAsync(string id, QueueState state, CancellationToken ct = default)

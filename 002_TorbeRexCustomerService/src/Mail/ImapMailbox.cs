@@ -11,8 +11,9 @@ namespace TorbeRex.CustomerService.Mail;
 /// <summary>
 /// A mailbox over IMAP, written once and used with any provider every mail app supports.
 ///
-/// Identity is <c>INBOX:&lt;uid&gt;</c>. UIDs are per-folder in IMAP, so the folder has to travel with
-/// the id: <see cref="UidOf"/> is the only reader of this format.
+/// Identity is <c>INBOX:&lt;uid&gt;</c>, or <c>SENT:&lt;uid&gt;</c> for what <see cref="ThreadAsync"/> finds in Sent.
+/// UIDs are per-folder in IMAP, so the folder has to travel with the id: <see cref="UidOf"/> reads its
+/// UID and <see cref="WithInbox"/> its folder.
 ///
 /// Where this class keeps state it stores it where a mail program looks for it: in keywords the
 /// server syncs to every client (the queue, categories), in flags (read, answered, flagged), and in the
@@ -73,13 +74,14 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
         return _imap;
     }
 
-    async Task<T> WithInbox<T>(FolderAccess access, Func<IMailFolder, Task<T>> work, CancellationToken ct)
+    async Task<T> WithInbox<T>(FolderAccess access, Func<IMailFolder, Task<T>> work, CancellationToken ct, string? id = null)
     {
         await _lock.WaitAsync(ct);
         try
         {
             var client = await ClientAsync(ct);
-            var inbox = client.Inbox;
+            // A message found in Sent is worked in Sent, where its UID belongs.
+            var inbox = id?.StartsWith("SENT:", StringComparison.Ordinal) == true ? client.GetFolder(SpecialFolder.Sent) : client.Inbox;
             // A folder already open read-write serves read-only callers too; it is reopened only
             // when more access is needed, so the open state is shared across calls.
             if (!inbox.IsOpen || inbox.Access < access) await inbox.OpenAsync(access, ct);
@@ -88,7 +90,8 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
         finally { _lock.Release(); }
     }
 
-    static string IdOf(UniqueId uid) => "INBOX:" + uid.Id.ToString(CultureInfo.InvariantCulture);
+    static string IdOf(UniqueId uid, IMailFolder? folder = null) =>
+        (folder?.Attributes.HasFlag(FolderAttributes.Sent) == true ? "SENT:" : "INBOX:") + uid.Id.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The UID part of an id. Ids from before the folder was part of them have no folder and are
@@ -135,7 +138,7 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
     {
         var flags = s.Flags ?? MessageFlags.None;
         var done = s.Keywords?.Contains(DoneKeyword) == true;
-        return new MailSummary(IdOf(s.UniqueId), ThreadOf(s), Person(s.Envelope?.From.FirstOrDefault()),
+        return new MailSummary(IdOf(s.UniqueId, s.Folder), ThreadOf(s), Person(s.Envelope?.From.FirstOrDefault()),
             s.Envelope?.Subject ?? "", (s.PreviewText ?? "").Trim(),
             s.InternalDate ?? s.Envelope?.Date ?? DateTimeOffset.MinValue,
             flags.HasFlag(MessageFlags.Seen), flags.HasFlag(MessageFlags.Answered), flags.HasFlag(MessageFlags.Flagged),
@@ -241,7 +244,7 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
         {
             var (summary, body) = await FetchWhole(inbox, UidOf(id), ct);
             return Whole(summary, body);
-        }, ct);
+        }, ct, id);
 
     /// <summary>The messages of the conversation found in the inbox and in Sent, so a thread view carries our replies and the inquiries they answer.</summary>
     public async Task<IReadOnlyList<MailMessage>> ThreadAsync(MailMessage message, CancellationToken ct = default)
@@ -316,7 +319,7 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
                                            && _imap.GetFolder(SpecialFolder.Sent) is { } sent)
                 await sent.AppendAsync(msg, MessageFlags.Seen, ct);
             return true;
-        }, ct);
+        }, ct, original.Summary.Id);
     }
 
     public Task SetStateAsync(string id, QueueState state, CancellationToken ct = default) =>
@@ -329,7 +332,7 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
             if (state == QueueState.Done) await inbox.AddFlagsAsync(uid, MessageFlags.Seen, keywords, true, ct);
             else await inbox.RemoveFlagsAsync(uid, MessageFlags.None, keywords, true, ct);
             return true;
-        }, ct);
+        }, ct, id);
 
     public Task<byte[]> AttachmentAsync(string messageId, string attachmentId, CancellationToken ct = default) =>
         WithInbox(FolderAccess.ReadOnly, async inbox =>
@@ -346,7 +349,7 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
             if (part is MimePart mime) await mime.Content.DecodeToAsync(ms, ct);
             else if (part is MessagePart nested) await nested.Message.WriteToAsync(ms, ct);
             return ms.ToArray();
-        }, ct);
+        }, ct, messageId);
 
     /// <summary>A TLS or socket failure from MailKit, said in terms a desk can act on.</summary>
     static async Task Connect(Func<Task> connect, string which, string host, int port, CancellationToken ct)

@@ -24,7 +24,7 @@ public static class MailConnect
             var scopes = Scopes(a);
             // The login hint is given only for the account's own mailbox; with a shared mailbox
             // the address is not the person signing in, so no hint is passed.
-            var login = a.SharedMailbox is null ? a.Address : null;
+            var login = a.SharedMailbox is { Length: > 0 } ? null : a.Address;
             // This first token is asked for only to fail early with a clear message; the mailbox
             // itself gets its tokens through the callback below.
             var first = await host.MicrosoftTokenAsync(scopes, interactive, authority: a.Authority,

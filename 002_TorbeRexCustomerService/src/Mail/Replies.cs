@@ -29,7 +29,7 @@ public static class Replies
         {
             // Everyone the original addressed or copied goes on Cc, except our own address and
             // anyone already on To, compared without case, so no one gets the answer twice.
-            foreach (var person in original.To.Concat(original.Cc).Where(p =>
+            foreach (var person in original.To.Concat(original.Cc).DistinctBy(p => p.Address, System.StringComparer.OrdinalIgnoreCase).Where(p =>
                          !p.Address.Equals(from.Address, System.StringComparison.OrdinalIgnoreCase) &&
                          !to.Any(t => t.Address.Equals(p.Address, System.StringComparison.OrdinalIgnoreCase))))
                 message.Cc.Add(new MailboxAddress(person.Name, person.Address));
