@@ -276,7 +276,7 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
                         // a Message-ID already collected is not added twice.
                         if (found.Any(f => f.MessageId == m.MessageId)) continue;
                         found.Add(new MailMessage(new MailSummary(
-                                (folder == client.Inbox ? "INBOX:" : "SENT:") + uid.Id.ToString(CultureInfo.InvariantCulture),
+                                IdOf(uid, folder),
                                 message.Summary.ThreadId, Person(m.From.FirstOrDefault()), m.Subject ?? "", "", m.Date, true, false, false, QueueState.Open,
                                 m.Attachments.Any()),
                             People(m.To), People(m.Cc), People(m.ReplyTo), m.HtmlBody, m.TextBody ?? HtmlText.ToText(m.HtmlBody ?? ""),
