@@ -147,7 +147,7 @@ public partial class SetupWindow : Window
                 return;
             // A key is required only when none is typed and none is stored already.
             case 3 when AgentBuiltIn.IsChecked == true && ApiKey.Password.Trim().Length == 0
-                                                       && _store.Secret("anthropic-api-key") is null:
+                                                       && _store.Secret(CsConfig.AnthropicSecret) is null:
                 FooterNote.Text = "Give the Anthropic API key (or choose your own agent).";
                 return;
             // Finish does its own checks and may return without closing.
@@ -343,7 +343,7 @@ public partial class SetupWindow : Window
     private async void TestKey_Click(object sender, RoutedEventArgs e)
     {
         // A typed key takes precedence over the stored one. Surrounding spaces are dropped.
-        var key = ApiKey.Password.Trim().Length > 0 ? ApiKey.Password.Trim() : _store.Secret("anthropic-api-key");
+        var key = ApiKey.Password.Trim().Length > 0 ? ApiKey.Password.Trim() : _store.Secret(CsConfig.AnthropicSecret);
         if (key is null) { Status(KeyStatus, "Give the key.", false); return; }
         KeyStatus.Text = "Trying the key…";
         try
@@ -407,7 +407,7 @@ public partial class SetupWindow : Window
         };
         // A blank key box keeps the stored key instead of erasing it.
         if (config.Agent == "builtin" && ApiKey.Password.Trim().Length > 0)
-            _store.SetSecret("anthropic-api-key", ApiKey.Password.Trim());
+            _store.SetSecret(CsConfig.AnthropicSecret, ApiKey.Password.Trim());
         _store.Save("config", config);
         _host.SetPrivacy(
             PrivPresidio.IsChecked == true ? "presidio" :
