@@ -35,8 +35,7 @@ public sealed class CustomerServicePlugin : IStudioPlugin {
     public IReadOnlyList<Type> AgentTools => [typeof(MailTools)];
 
     // The conversation header for the agent.
-    public string? AgentInstructions =>
-        "Customer Service (a plug-in of the studio): the operator answers a mailbox with you. When they ask you to work their Customer Service requests, call mail_next_request and keep calling it: each time they press Send to the agent you get a message and their instruction - do it, then wait for the next. mail_queue lists the messages, mail_read opens one with its conversation (and shows it to the operator) with the operator's guidance for the reply - follow it -, mail_lookup queries the model for the facts (customers, orders, invoices; use it instead of dax_query here), mail_note records what you found beside the message, and mail_draft_reply puts your draft in the operator's reply box. You never send mail: the operator reads, edits and sends. With privacy on, people's names, addresses and identifiers are tokens such as <PERSON_1>: keep them exactly as they are in drafts and queries - the studio restores them. Answer in the customer's language, briefly, with the facts you found.";
+    public string? AgentInstructions => MailTools.Instructions;
 
     // The studio is closing: the current mail session, if there is one, is disposed.
     public void Shutdown() {
