@@ -449,12 +449,12 @@ public sealed partial class CsSession : IAsyncDisposable
     {
         if (Privacy is null || value.Length == 0) return value;
         var kind = ColumnKind(column);
-        var restored = isText ? await ForAgentAsync(value)
+        var masked = isText ? await ForAgentAsync(value)
             : IdentifierDetector.NumberKind(value) is { } number ? Privacy.TokenFor(number, value) : value;
         // Left as it was, the column's name says what the value is, and the placeholder has to carry it.
-        if (kind is not null && restored == value && value.Any(char.IsLetterOrDigit))
-            restored = Privacy.TokenFor(kind, value);
-        return restored;
+        if (kind is not null && masked == value && value.Any(char.IsLetterOrDigit))
+            masked = Privacy.TokenFor(kind, value);
+        return masked;
     }
 
     /// <summary>What a column's name says its values are, for placing them even when the number's own shape says otherwise.</summary>

@@ -34,9 +34,8 @@ public sealed class GraphMailbox : IMailbox, IAsyncDisposable
         _token = token;
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.Timeout = TimeSpan.FromSeconds(100);
-        string g = graph.TrimEnd('/');
         // An empty or null shared mailbox means the user's own mailbox.
-        _base = g + (sharedMailbox is { Length: > 0 } ? "/users/" + Uri.EscapeDataString(sharedMailbox) : "/me");
+        _base = graph.TrimEnd('/') + (sharedMailbox is { Length: > 0 } ? "/users/" + Uri.EscapeDataString(sharedMailbox) : "/me");
     }
 
     /// <summary>Single-value properties Graph leaves out of a listing unless asked for by id.</summary>
@@ -122,8 +121,8 @@ public sealed class GraphMailbox : IMailbox, IAsyncDisposable
     {
         // Only ids of exactly two space-separated parts with a 0x number are parsed; anything else
         // makes SameProperty fall back to a case-insensitive text compare.
-        string[] dot = s.Split(' ');
-        return dot is [var type, var hex]
+        string[] parts = s.Split(' ');
+        return parts is [var type, var hex]
                && hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
                && int.TryParse(hex[2..], System.Globalization.NumberStyles.HexNumber, null, out int id)
             ? (type.ToLowerInvariant(), id) : null;

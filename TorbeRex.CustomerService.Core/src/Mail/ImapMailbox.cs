@@ -81,11 +81,11 @@ public sealed class ImapMailbox : IMailbox, IAsyncDisposable
         {
             var client = await ClientAsync(ct);
             // A message found in Sent is worked in Sent, where its UID belongs.
-            var inbox = id?.StartsWith("SENT:", StringComparison.Ordinal) == true ? client.GetFolder(SpecialFolder.Sent) : client.Inbox;
+            var folder = id?.StartsWith("SENT:", StringComparison.Ordinal) == true ? client.GetFolder(SpecialFolder.Sent) : client.Inbox;
             // A folder already open read-write serves read-only callers too; it is reopened only
             // when more access is needed, so the open state is shared across calls.
-            if (!inbox.IsOpen || inbox.Access < access) await inbox.OpenAsync(access, ct);
-            return await work(inbox);
+            if (!folder.IsOpen || folder.Access < access) await folder.OpenAsync(access, ct);
+            return await work(folder);
         }
         finally { _lock.Release(); }
     }
