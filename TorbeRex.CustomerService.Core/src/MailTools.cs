@@ -145,8 +145,8 @@ public sealed class MailTools(IStudioHost host)
                 id = message.Summary.Id,
                 subject = await s.ForAgentAsync(message.Summary.Subject),
                 messages = thread,
-                draft = s.HasDraft(id) ? await s.ForAgentAsync(s.DraftOf(id)!.Text) : null,
-                operatorGuidance = (guidance.Trim().Length > 0 ? await s.ForAgentAsync(guidance.Trim()) : null),
+                draft = s.HasDraft(id) ? await s.ForAgentAsync(s.DraftOf(id).Text) : null,
+                operatorGuidance = guidance.Trim().Length > 0 ? await s.ForAgentAsync(guidance.Trim()) : null,
             });
         });
 

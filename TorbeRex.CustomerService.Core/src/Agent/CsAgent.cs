@@ -136,7 +136,7 @@ public sealed class CsAgent
         var body = new JsonObject
         {
             ["model"] = _model, ["max_tokens"] = 4096, ["system"] = system,
-            ["tools"] = new JsonArray(_tools.Select(t => (JsonNode)t.ToApi()).ToArray()),
+            ["tools"] = new JsonArray(_tools.Select(t => t.ToApi()).ToArray()),
             ["messages"] = messages.DeepClone(),
         };
         // The body is rebuilt into fresh content on each attempt because a request message cannot
@@ -185,7 +185,7 @@ public sealed class CsAgent
 
 /// <summary>A tool, in the shape both the wire and the client need - read off a `[McpServerTool]` method.</summary>
 public sealed record ToolDef(string Name, string Description, JsonObject InputSchema,
-    System.Reflection.MethodInfo Method)
+    MethodInfo Method)
 {
     public JsonObject ToApi() => new()
     {
@@ -201,8 +201,8 @@ public static class ToolCatalog
     public static IReadOnlyList<ToolDef> From(Type toolType)
     {
         var tools = new List<ToolDef>();
-        foreach (var method in toolType.GetMethods(System.Reflection.BindingFlags.Public
-            | System.Reflection.BindingFlags.Instance))
+        foreach (var method in toolType.GetMethods(BindingFlags.Public
+            | BindingFlags.Instance))
         {
             var attr = method.GetCustomAttribute<ModelContextProtocol.Server.McpServerToolAttribute>();
             if (attr is null) continue;
@@ -256,7 +256,7 @@ public static class ToolCatalog
         {
             // Reflection wraps the tool's own exception, so the inner one is reported and the
             // model reads the tool's real message.
-            var cause = ex is System.Reflection.TargetInvocationException { InnerException: { } inner } ? inner : ex;
+            var cause = ex is TargetInvocationException { InnerException: { } inner } ? inner : ex;
             return (cause.Message, true);
         }
     }
